@@ -1,3 +1,4 @@
+using System.Configuration;
 using System.IO;
 using System.Reflection;
 
@@ -9,10 +10,10 @@ namespace BravaLin
         public static string APPLICATIONBACKUP { get; set; } = "ApplicationBackup";
 
         public static string EXEPATH { get; } = Assembly.GetExecutingAssembly().Location;
-        public static string EXEDIR { get; } = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\";
+        public static string EXEDIR { get; } = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar;
 
-        public static string URL { get; set; } = "https://downloads.example/software/posfront";
-        public static string INSTALLURL { get; set; } = "https://downloads.example/software/installer";
+        public static string URL { get; set; } = ConfigurationManager.AppSettings["URL"] ?? "https://downloads.example/software/posfront";
+        public static string INSTALLURL { get; set; } = ConfigurationManager.AppSettings["INSTALLURL"] ?? "https://downloads.example/software/installer";
 
         public static string USER { get; set; } = "anonymous";
         public static string PASSWORD { get; set; } = "";

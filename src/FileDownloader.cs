@@ -44,7 +44,8 @@ namespace BravaLin
 
                 try
                 {
-                    webClient.DownloadFileAsync(uri, folder + "/" + RemoteFile.GetFile());
+                    // Started on the window's thread, so that the progress events update it there
+                    Progress.Invoke(new Action(() => webClient.DownloadFileAsync(uri, folder + "/" + RemoteFile.GetFile())));
                 }
                 catch (Exception ex)
                 {

@@ -79,7 +79,7 @@ namespace BravaLin
                 new Thread(() =>
                 {
                     Thread.Sleep(2000);
-                    Process.Start(new ProcessStartInfo { FileName = CONSTANTS.WORKINGDIR + @"\" + "BravaLin.exe", Arguments = FromVersion + " " + ToVersion });
+                    Process.Start(new ProcessStartInfo { FileName = CONSTANTS.WORKINGDIR + Path.DirectorySeparatorChar + "BravaLin.exe", Arguments = FromVersion + " " + ToVersion });
                     Close();
                 }).Start();
 
@@ -157,7 +157,7 @@ namespace BravaLin
             new Thread(() =>
             {
                 Thread.Sleep(2000);
-                Process.Start(new ProcessStartInfo { FileName = CONSTANTS.WORKINGDIR + @"\" + "auto.exe", Arguments = FromVersion + " " + ToVersion });
+                Process.Start(new ProcessStartInfo { FileName = CONSTANTS.WORKINGDIR + Path.DirectorySeparatorChar + "auto.exe", Arguments = FromVersion + " " + ToVersion });
                 Close();
             }).Start();
 
@@ -323,7 +323,7 @@ namespace BravaLin
                             TryExtract(tempFolder + "/" + AsCompression(CONSTANTS.SETTINGS), CONSTANTS.WORKINGDIR, false);
                             filehandler.CreateFolder(CONSTANTS.APPLICATIONBACKUP);
 
-                            StatusText.Text = "Waiting for " + CONSTANTS.POSONEEXE + " to be available...";
+                            StatusText.Invoke(new Action(() => StatusText.Text = "Waiting for " + CONSTANTS.POSONEEXE + " to be available..."));
 
                             filehandler.MoveRenameFile(CONSTANTS.POSONEEXE, CONSTANTS.APPLICATIONBACKUP + "/" + CONSTANTS.GALSAVEL + "-" + FromVersion + "." + CONSTANTS.EXECUTABLE);
                             filehandler.MoveRenameFile(CONSTANTS.WORKINGDIR + "/" + CONSTANTS.TEMPFOLDER + "/" + CONSTANTS.POSONEEXE, CONSTANTS.POSONEEXE);
@@ -335,7 +335,7 @@ namespace BravaLin
             }
 
             filehandler.RemoveFolder(CONSTANTS.TEMPFOLDER);
-            StatusText.Text = "Update complete. Launching GalsaVel...";
+            StatusText.Invoke(new Action(() => StatusText.Text = "Update complete. Launching GalsaVel..."));
 
             new Thread(() =>
             {
