@@ -117,11 +117,10 @@ namespace BravaLin.Tests
             var info = new ProcessStartInfo(program, arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardError = log != null };
             info.EnvironmentVariables["PATH"] = Stubs + Path.PathSeparator + info.EnvironmentVariables["PATH"];
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            var process = new Process { StartInfo = info };
-            process.ErrorDataReceived += (sender, e) => { lock (log) { log.AppendLine(e.Data); } };
-            process.Start();
+            var process = Process.Start(info);
             if (log != null)
             {
+                process.ErrorDataReceived += (sender, e) => { lock (log) { log.AppendLine(e.Data); } };
                 process.BeginErrorReadLine();
             }
             return process;
