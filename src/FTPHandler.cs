@@ -30,14 +30,11 @@ namespace BravaLin
             {
                 using (var responseStream = response.GetResponseStream())
                 {
-                    using (var reader = new StreamReader(responseStream))
+                    using (var writer = File.Create(folder + "/" + file))
                     {
-                        using (var writer = new StreamWriter(folder + "/" + file))
-                        {
-                            writer.Write(reader.ReadToEnd());
-                            writer.Flush();
-                            return true;
-                        }
+                        responseStream.CopyTo(writer);
+                        writer.Flush();
+                        return true;
                     }
                 }
             }

@@ -64,7 +64,11 @@ namespace BravaLin
         {
             sw.Reset();
 
-            if (e.Cancelled == false)
+            if (e.Error != null)
+            {
+                MessageBox.Show(e.Error.Message);
+            }
+            else if (e.Cancelled == false)
             {
                 Progress.Value = 100;
                 StatusText.Text = "Download Complete - Installing ...";

@@ -56,6 +56,7 @@ namespace BravaLin
             }
             catch (Exception e)
             {
+                MessageBox.Show(e.Message);
             }
         }
 
@@ -195,6 +196,7 @@ namespace BravaLin
                         // Line is invalid integer.
                     }                    
                 }
+                reader.Close();
                 int fromVersion = int.Parse(new string(FromVersion.Where(x => Char.IsDigit(x)).ToArray()));
                 int toVersion = int.Parse(new string(ToVersion.Where(x => Char.IsDigit(x)).ToArray()));
 
@@ -308,9 +310,12 @@ namespace BravaLin
 
                             if (IncludeLib)
                             {
-                                // Replace old lib files with new
-                                filehandler.RemoveFolder(galsaVelLibPath);
-                                TryExtract(tempFolder + "/" + AsCompression(CONSTANTS.LIB), galsaVelLibPath, true);
+                                // Replace old lib files with new, once lib.zip is seen to extract whole
+                                if (TryExtract(tempFolder + "/" + AsCompression(CONSTANTS.LIB), tempFolder + "/" + CONSTANTS.LIB, true))
+                                {
+                                    filehandler.RemoveFolder(galsaVelLibPath);
+                                    TryExtract(tempFolder + "/" + AsCompression(CONSTANTS.LIB), galsaVelLibPath, true);
+                                }
 
                                 if (TryExtract(tempFolder + "/" + AsCompression(CONSTANTS.DLL), tempFolder + "/" + CONSTANTS.DLL, true))
                                 {
@@ -370,7 +375,7 @@ namespace BravaLin
 
             Directory.CreateDirectory(Path.GetDirectoryName(completeFileName));
 
-            if (!IsDirectory(completeFileName))
+            if (!IsDirectory(completeFileName) && (overrideFiles || !File.Exists(completeFileName)))
                 file.ExtractToFile(completeFileName, overrideFiles);
         }
 

@@ -32,7 +32,7 @@ namespace BravaLin.Tests
         }
 
         [Fact]
-        public void Splash_kills_GalsaVel_and_javaw_and_its_close_button_exits()
+        public void Splash_kills_GalsaVel_and_javaw_reports_a_failed_download_and_its_close_button_exits()
         {
             using (var install = new Install())
             {
@@ -44,12 +44,16 @@ namespace BravaLin.Tests
                 Assert.True(galsaVel.WaitForExit(10000));
                 Assert.True(javaw.WaitForExit(10000));
 
+                // The server holds no GalsaVel.exe: the error is shown and the update goes no further.
+                Install.Xdotool("mousemove --window " + Install.WaitForWindow("^OK$") + " 5 5 click 1");
+
                 // b_close's middle lies at (356, 15) of the designed 373 x 81 window, which Mono scales to its font.
                 var geometry = Install.Xdotool("getwindowgeometry --shell " + splash).Split('\n').Select(line => line.Split('=')).ToDictionary(pair => pair[0], pair => int.Parse(pair[1]));
                 int x = 356 * geometry["WIDTH"] / 373, y = 15 * geometry["HEIGHT"] / 81;
                 Install.Xdotool("mousemove --window " + splash + " " + x + " " + y + " click 1");
                 Assert.True(updater.WaitForExit(30000));
                 Assert.Equal(1, updater.ExitCode);
+                Assert.DoesNotContain("/installer/lib/lib_versions.txt", install.Requests);
             }
         }
 
@@ -70,7 +74,7 @@ namespace BravaLin.Tests
         }
 
         [Fact]
-        public void Update_with_Java_registered_adds_64_bit_dlls()
+        public void Update_with_Java_registered_adds_64_bit_dlls_and_keeps_lib_when_lib_zip_is_corrupt()
         {
             const string java = @"SOFTWARE\JavaSoft\Java Runtime Environment";
             try
@@ -79,11 +83,12 @@ namespace BravaLin.Tests
                 using (var install = new Install())
                 {
                     LayOutUpdate(install, "105\n");
+                    install.Serve("installer/lib/lib.zip", "not a zip");
 
                     Assert.True(install.Run("BravaLin.exe", "1.0.0 1.1.0").WaitForExit(60000));
 
                     AssertUpdated(install);
-                    Assert.Equal(new[] { "a.jar", "d64.dll" }, LibFiles(install));
+                    Assert.Equal(new[] { "d64.dll", "stale.jar" }, LibFiles(install));
                 }
             }
             finally
@@ -149,7 +154,8 @@ namespace BravaLin.Tests
         public void FTP_download_writes_the_file_and_a_missing_one_throws()
         {
             string served = Install.NewFolder(), folder = Install.NewFolder();
-            File.WriteAllText(Path.Combine(served, "prices.txt"), "price list");
+            byte[] binary = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
+            File.WriteAllBytes(Path.Combine(served, "prices.dat"), binary);
             int port = Install.FreePort();
             var ftp = Install.Start("/usr/bin/python3", "-m pyftpdlib -i 127.0.0.1 -p " + port + " -d .", served, new StringBuilder());
             try
@@ -157,8 +163,8 @@ namespace BravaLin.Tests
                 Install.WaitForPort(port);
                 var handler = new FTPHandler("ftp://127.0.0.1:" + port, "anonymous", "");
 
-                Assert.True(handler.DownloadFile("prices.txt", folder));
-                Assert.Equal("price list", File.ReadAllText(Path.Combine(folder, "prices.txt")));
+                Assert.True(handler.DownloadFile("prices.dat", folder));
+                Assert.Equal(binary, File.ReadAllBytes(Path.Combine(folder, "prices.dat")));
 
                 Assert.Throws<WebException>(() => handler.DownloadFile("missing.txt", folder));
                 Assert.False(File.Exists(Path.Combine(folder, "missing.txt")));
@@ -181,6 +187,7 @@ namespace BravaLin.Tests
             install.ServeZip("installer/settings/settings.zip", "settings.ini", "till=1", "conf/printer.cfg", "port=1");
             install.Write("GalsaVel.exe", "GalsaVel 1.0.0");
             install.Write("lib/stale.jar", "stale");
+            install.Write("settings.ini", "till=7");  // kept; the entries after it are still added
         }
 
         /// <summary>Waits until the new GalsaVel.exe is started through cmd.exe, then checks the installation.</summary>
@@ -190,7 +197,7 @@ namespace BravaLin.Tests
             Assert.Equal(install.PathOf("GalsaVel.exe"), File.ReadAllText(install.PathOf("started")).Trim());
             Assert.Equal(NewGalsaVel, File.ReadAllText(install.PathOf("GalsaVel.exe")));
             Assert.Equal("GalsaVel 1.0.0", File.ReadAllText(install.PathOf("ApplicationBackup/GalsaVel-1.0.0.exe")));
-            Assert.Equal("till=1", File.ReadAllText(install.PathOf("settings.ini")));
+            Assert.Equal("till=7", File.ReadAllText(install.PathOf("settings.ini")));
             Assert.Equal("port=1", File.ReadAllText(install.PathOf("conf/printer.cfg")));
             Assert.False(Directory.Exists(install.PathOf("tmp")));
         }
