@@ -110,12 +110,12 @@ namespace BravaLin
                 HttpWebResponse response = (HttpWebResponse)WebRequest.Create(url).GetResponse();
                 response.Close();
 
-                DateTime vhosta = response.LastModified;
+                DateTime serverModified = response.LastModified;
 
-                DateTime vposa = System.IO.File.GetLastWriteTime(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)
+                DateTime localModified = System.IO.File.GetLastWriteTime(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)
                + "\\BravaLin.exe");
 
-                if (vhosta > vposa)
+                if (serverModified > localModified)
                 {
                     filehandler.RemoveFolder(CONSTANTS.TEMPFOLDER);
 
@@ -400,11 +400,11 @@ namespace BravaLin
         private void CloseGalsaVel() {
             try
             {
-                var someClosedposone = Process.GetProcessesByName("galsavel");
+                var galsaVelProcesses = Process.GetProcessesByName("galsavel");
 
-                foreach (var Galsavel in someClosedposone)
+                foreach (var galsaVel in galsaVelProcesses)
                 {
-                    Galsavel.Kill();
+                    galsaVel.Kill();
                 }
             }
             catch(Exception e) { }
