@@ -266,11 +266,11 @@ namespace BravaLin
             }
         }
 
-        private bool TryExtract(string archievePath, string destinationPath, bool overrideFiles)
+        private bool TryExtract(string archivePath, string destinationPath, bool overrideFiles)
         {
             try
             {
-                ExtractZipArchieveToFiles(archievePath, destinationPath, overrideFiles);
+                ExtractZipArchiveToFiles(archivePath, destinationPath, overrideFiles);
                 return true;
             }
             catch(Exception e)
@@ -358,9 +358,9 @@ namespace BravaLin
             }).Start();
         }
 
-        private void ExtractZipArchieveToFiles(string archievePath, string destinationPath, bool overrideFiles)
+        private void ExtractZipArchiveToFiles(string archivePath, string destinationPath, bool overrideFiles)
         {
-            using (ZipArchive archive = ZipFile.OpenRead(archievePath))
+            using (ZipArchive archive = ZipFile.OpenRead(archivePath))
             {
                 foreach (ZipArchiveEntry file in archive.Entries)
                 {
