@@ -38,7 +38,7 @@ namespace BravaLin
                 webClient.DownloadFileCompleted += new AsyncCompletedEventHandler(Completed);
                 webClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(ProgressChanged);
 
-                var uri = new Uri((Url + "/" + RemoteFile.FolderName + "/" + RemoteFile.GetFile()));
+                var uri = new Uri(Url + "/" + RemoteFile.FolderName + "/" + RemoteFile.GetFile());
 
                 sw.Start();
 

@@ -47,7 +47,7 @@ namespace BravaLin
 
                 FileDownloader filedownloader = new FileDownloader(CONSTANTS.URL, Progress, StatusText);
 
-                this.updateFile = new RemoteFile((ToVersion), CONSTANTS.GALSAVEL, CONSTANTS.EXECUTABLE);
+                this.updateFile = new RemoteFile(ToVersion, CONSTANTS.GALSAVEL, CONSTANTS.EXECUTABLE);
 
                 filehandler.CreateFolder(CONSTANTS.TEMPFOLDER);
 
@@ -70,7 +70,7 @@ namespace BravaLin
                 // Copy Current Exe over to Default BravaLin
                 try
                 {
-                    System.IO.File.Copy(CONSTANTS.EXEPATH, autoUpdater, true);
+                    File.Copy(CONSTANTS.EXEPATH, autoUpdater, true);
                 }
                 catch (Exception e)
                 {
@@ -112,7 +112,7 @@ namespace BravaLin
 
                 DateTime serverModified = response.LastModified;
 
-                DateTime localModified = System.IO.File.GetLastWriteTime(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)
+                DateTime localModified = File.GetLastWriteTime(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)
                + "\\BravaLin.exe");
 
                 if (serverModified > localModified)
@@ -302,7 +302,7 @@ namespace BravaLin
             {
                 if (!IncludeLib || filehandler.CheckFileExists(tempFolder, AsCompression(CONSTANTS.LIB)))
                 {
-                    if (filehandler.CheckFileExists(CONSTANTS.WORKINGDIR + "/" + CONSTANTS.TEMPFOLDER, AsCompression(CONSTANTS.SETTINGS)))
+                    if (filehandler.CheckFileExists(tempFolder, AsCompression(CONSTANTS.SETTINGS)))
                     {
                         if (!IncludeLib || filehandler.CheckFileExists(tempFolder, AsCompression(CONSTANTS.DLL)))
                         {
@@ -331,7 +331,7 @@ namespace BravaLin
                             StatusText.Invoke(new Action(() => StatusText.Text = "Waiting for " + CONSTANTS.POSONEEXE + " to be available..."));
 
                             filehandler.MoveRenameFile(CONSTANTS.POSONEEXE, CONSTANTS.APPLICATIONBACKUP + "/" + CONSTANTS.GALSAVEL + "-" + FromVersion + "." + CONSTANTS.EXECUTABLE);
-                            filehandler.MoveRenameFile(CONSTANTS.WORKINGDIR + "/" + CONSTANTS.TEMPFOLDER + "/" + CONSTANTS.POSONEEXE, CONSTANTS.POSONEEXE);
+                            filehandler.MoveRenameFile(tempFolder + "/" + CONSTANTS.POSONEEXE, CONSTANTS.POSONEEXE);
 
                             RegEdit.TryAddToPath(galsaVelLibPath.Replace("/", "\\"));
                         }
