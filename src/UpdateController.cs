@@ -320,11 +320,11 @@ namespace BravaLin
                                 if (TryExtract(tempFolder + "/" + AsCompression(CONSTANTS.DLL), tempFolder + "/" + CONSTANTS.DLL, true))
                                 {
                                     String dllFilePath = tempFolder + "/" + CONSTANTS.DLL + "/" + (HasJava(RegistryView.Registry64) ? "64" : "32");
-                                    filehandler.MoveAllFilesFromDir(dllFilePath, CONSTANTS.WORKINGDIR + "/" + CONSTANTS.LIB);
+                                    filehandler.MoveAllFilesFromDir(dllFilePath, galsaVelLibPath);
                                 }
                             }
 
-                            // Replace settings files
+                            // Add new settings files, keeping those already here
                             TryExtract(tempFolder + "/" + AsCompression(CONSTANTS.SETTINGS), CONSTANTS.WORKINGDIR, false);
                             filehandler.CreateFolder(CONSTANTS.APPLICATIONBACKUP);
 
