@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using System.Linq;
@@ -112,8 +111,7 @@ namespace BravaLin
 
                 DateTime serverModified = response.LastModified;
 
-                DateTime localModified = File.GetLastWriteTime(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)
-               + "\\BravaLin.exe");
+                DateTime localModified = File.GetLastWriteTime(CONSTANTS.EXEDIR + "BravaLin.exe");
 
                 if (serverModified > localModified)
                 {
